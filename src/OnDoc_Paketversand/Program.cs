@@ -291,7 +291,7 @@ namespace OnDoc_Paketversand
             msg.IsBodyHtml = true;
             msg.Body = message;
 
-            sc.Host = "smtp.bank.example";
+            sc.Host = Settings.Default.smtphost;
 
             sc.Port = 25;
             sc.DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.Network;

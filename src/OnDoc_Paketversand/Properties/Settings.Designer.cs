@@ -11,7 +11,7 @@ namespace OnDoc_Paketversand.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("Data source=db.example\\instance;initial catalog=edoka_dms;;persist security info=fals" +
             "e;workstation id=;packet size=4096;user id=<user>;password=<password>")]
@@ -24,7 +24,7 @@ namespace OnDoc_Paketversand.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://localhost:44334/")]
         public string RESTURI {
@@ -36,7 +36,7 @@ namespace OnDoc_Paketversand.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("<api-key>")]
         public string APIKey {
@@ -48,7 +48,7 @@ namespace OnDoc_Paketversand.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("Data source=db.example\\instance;initial catalog=edoka_journale;;persist security info=f" +
             "alse;workstation id=;packet size=4096;user id=<user>;password=<password>")]
@@ -61,7 +61,7 @@ namespace OnDoc_Paketversand.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("dm@bank.example")]
         public string adminmail {
@@ -73,7 +73,7 @@ namespace OnDoc_Paketversand.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("INT: ")]
         public string prefix_betreff {
@@ -82,6 +82,18 @@ namespace OnDoc_Paketversand.Properties {
             }
             set {
                 this["prefix_betreff"] = value;
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("smtp.bank.example")]
+        public string smtphost {
+            get {
+                return ((string)(this["smtphost"]));
+            }
+            set {
+                this["smtphost"] = value;
             }
         }
     }
