@@ -50,7 +50,8 @@ class TdsServer
                         if (pg == null) { Send(stream, reply.ToArray(), packetSize); return; }
                         break;
                     case 0x01:
-                        Execute(pg, Encoding.Unicode.GetString(body, SkipHeaders(body), body.Length - SkipHeaders(body)), null, w);
+                        int start = SkipHeaders(body);
+                        Execute(pg, Encoding.Unicode.GetString(body, start, body.Length - start), null, w);
                         break;
                     case 0x03:
                         Rpc(pg, body, w);

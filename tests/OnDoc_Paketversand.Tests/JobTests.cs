@@ -127,7 +127,7 @@ namespace OnDoc_Paketversand.Tests
         {
             Run.Reset();
             UseProgramConfig();
-            Logging.DocLog.connectionstring = "Data Source=localhost;Initial Catalog=edoka_journale;User ID=ondoc;Password=ondoc";
+            Logging.DocLog.connectionstring = Run.ConnectionString("edoka_journale");
             Logging.DocLog.IntLogLevel = "Info";
             Logging.DocLog.IntUserID = "*";
             Logging.DocLog.init_logger();
@@ -143,7 +143,7 @@ namespace OnDoc_Paketversand.Tests
         {
             Run.Reset();
             UseProgramConfig();
-            Logging.Logging.connectionstring = "Data Source=localhost;Initial Catalog=edoka_journale;User ID=ondoc;Password=ondoc";
+            Logging.Logging.connectionstring = Run.ConnectionString("edoka_journale");
             Logging.Logging.IntLogLevel = "Warning";
             Logging.Logging.IntUserID = "*";
             Logging.Logging.init_logger();

@@ -34,9 +34,11 @@ namespace OnDoc_Paketversand.Tests
                 id, json, ersteller, geloescht, aktiv, signed, versandoption);
         }
 
+        public static string ConnectionString(string database) => "Data Source=localhost;Initial Catalog=" + database + ";User ID=ondoc;Password=ondoc";
+
         public static DataTable Sql(string database, string sql, params object[] values)
         {
-            using (var conn = new SqlConnection("Data Source=localhost;Initial Catalog=" + database + ";User ID=ondoc;Password=ondoc"))
+            using (var conn = new SqlConnection(ConnectionString(database)))
             using (var cmd = new SqlCommand(sql, conn))
             {
                 for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
