@@ -95,8 +95,7 @@ namespace OnDoc_Paketversand.Tests
 
             Run.Program();
 
-            var rows = Run.Sql("edoka_journale", "select loglevel, message, paketid, partnernr, aktion from dbo.VersandstrasseLog where herkunft = @p0", "OnDoc-Paketversand")
-                .Rows.Cast<System.Data.DataRow>().Select(r => string.Join("|", r.ItemArray)).ToList();
+            var rows = Run.Rows("edoka_journale", "select loglevel, message, paketid, partnernr, aktion from dbo.VersandstrasseLog where herkunft = @p0", "OnDoc-Paketversand");
             Assert.Contains("Info|Start OnDocPaketversand|||", rows);
             Assert.Contains("Info|Paket-Verarbeitung|10|4711|Start Versand", rows);
             Assert.Contains("Error|Paket-Verarbeitung|11|4712|Ende Versand", rows);
@@ -135,7 +134,7 @@ namespace OnDoc_Paketversand.Tests
             Logging.DocLog.Info("Dokument erstellt", "Test", "D42", "4711", "Erstellen");
 
             Assert.Equal("Info|Dokument erstellt|Test|D42|4711|Erstellen",
-                string.Join("|", Run.Sql("edoka_journale", "select loglevel, message, herkunft, dokumentid, partnernr, aktion from dbo.DocLog").Rows[0].ItemArray));
+                Run.Rows("edoka_journale", "select loglevel, message, herkunft, dokumentid, partnernr, aktion from dbo.DocLog")[0]);
         }
 
         [Fact]
@@ -151,7 +150,7 @@ namespace OnDoc_Paketversand.Tests
             Logging.Logging.Warning("Achtung", "Test", "Zusatzinfo");
 
             Assert.Equal("Warn|Achtung|Test|Zusatzinfo",
-                string.Join("|", Run.Sql("edoka_journale", "select loglevel, message, herkunft, zusatz from dbo.OnDocLog").Rows[0].ItemArray));
+                Run.Rows("edoka_journale", "select loglevel, message, herkunft, zusatz from dbo.OnDocLog")[0]);
         }
     }
 }

@@ -48,6 +48,12 @@ namespace OnDoc_Paketversand.Tests
             }
         }
 
+        /// <summary>The rows of a query, each as its values joined with "|".</summary>
+        public static List<string> Rows(string database, string sql, params object[] values)
+        {
+            return Sql(database, sql, values).Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToList();
+        }
+
         /// <summary>Starts the exe; settings given as name/value pairs go into a copy of it and its .config.</summary>
         public static string Program(params string[] settings)
         {
