@@ -97,9 +97,20 @@ namespace OnDoc_Paketversand
                 ersteller = dr[3].ToString();
                 paketid = dr[0].ToString();
                 // Deserialized only to read partnernr for logging and mails; the raw JSON string
-                // is what gets posted. This runs outside the try, so a bad JSON value ends the
-                // whole run.
-                Model.Versandpaket pk = JsonConvert.DeserializeObject<Model.Versandpaket>(dr[1].ToString());
+                // is what gets posted. A bad JSON value counts the package as failed and the run
+                // goes on with the next one.
+                Model.Versandpaket pk;
+                try
+                {
+                    pk = JsonConvert.DeserializeObject<Model.Versandpaket>(dr[1].ToString());
+                }
+                catch (JsonException ex)
+                {
+                    Logging.VersandstrasseLog.Error("Paket-Verarbeitung: " + ex.Message, "OnDoc-Paketversand", paketid, "", "Start Versand");
+                    intTotal++;
+                    intFehler++;
+                    continue;
+                }
                 Logging.VersandstrasseLog.Info("Paket-Verarbeitung", "OnDoc-Paketversand", paketid, pk.partnernr.ToString(), "Start Versand");
                 string sendinfo = dr[1].ToString();
                 Console.WriteLine(sendinfo);
@@ -194,7 +205,7 @@ namespace OnDoc_Paketversand
                         sendmail(ersteller, "OnDoc-Versandstrasse:  Versandcouvert nicht versendet", message);
                     }
 
-                   
+                    Logging.VersandstrasseLog.Error("Paket-Verarbeitung: " + ex.Message, "OnDoc-Paketversand", paketid, pk.partnernr.ToString(), "Ende Versand");
                     intFehler++;
                 }
             }
@@ -204,8 +215,8 @@ namespace OnDoc_Paketversand
             sendmail(Settings.Default.adminmail,"OnDoc-Versandstrasse: Versand abgeschlossen", resultmessage);
         }
         /// <summary>
-        /// Fills and returns the shared dsdaten; returns null on any error, after writing only the
-        /// message to the console.
+        /// Fills and returns the shared dsdaten; on any error writes the message to the console and
+        /// throws it on to the caller.
         /// </summary>
         private static DataTable Get_Tabledata(String Tablename, Boolean StoredProc = false, Boolean is_SQL_String = false, DataTable sp_params = null)
         {
@@ -270,7 +281,7 @@ namespace OnDoc_Paketversand
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
-                return null;
+                throw;
             }
         }
       
@@ -282,8 +293,6 @@ namespace OnDoc_Paketversand
         {
             MailMessage msg = new MailMessage();
             SmtpClient sc = new SmtpClient();
-            // An empty or malformed address throws here, outside the try, up to the caller.
-            msg.To.Add(empfaenger);
             msg.From = new MailAddress("OnDoc@bank.example");
             // The prefix is always put before the subject, so every mail on a test setup carries
             // it.
@@ -297,6 +306,8 @@ namespace OnDoc_Paketversand
             sc.DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.Network;
             try
             {
+                // An empty or malformed address throws here and is logged like a failed send.
+                msg.To.Add(empfaenger);
                 sc.Send(msg);
                 Logging.VersandstrasseLog.Info("Mailversand and " + empfaenger + " erfolgt", "OnDoc-Paketversand", "", "", "");
             }
@@ -304,8 +315,8 @@ namespace OnDoc_Paketversand
             {
                 Logging.VersandstrasseLog.Error( "Mailversand and " + empfaenger + " nicht erfolgt", "OnDoc-Paketversand", "", "", "");
             }
-            msg = null;
-            sc = null;
+            msg.Dispose();
+            sc.Dispose();
         }
     }
     }

@@ -27,12 +27,13 @@ namespace OnDoc_Paketversand.Tests
             Run.Paket(4, WithDocument, ersteller: 99);
             Run.Paket(5, WithDocument.Replace("4711", "5005"), signed: null, versandoption: "B");
             Run.Paket(6, WithDocument.Replace("4711", "6006"), signed: 1, versandoption: "A");
+            Run.Paket(12, "{\"partnernr\": 47", versandoption: "0");
 
             string output = Run.Program();
 
             Assert.True(output.IndexOf("6006") >= 0 && output.IndexOf("6006") < output.IndexOf("5005"), output);
             Assert.Equal(new[] { 0, 0, 0, 0, 1, 1 }, Enumerable.Range(1, 6).Select(Versendet));
-            Assert.Contains("Total Pakete:2<br>OK: 2<br>Fehler: 0", Run.Mails().Single());
+            Assert.Contains("Total Pakete:3<br>OK: 2<br>Fehler: 1", Run.Mails().Single());
         }
 
         [Fact]
@@ -56,6 +57,8 @@ namespace OnDoc_Paketversand.Tests
         {
             Run.Reset();
             Run.Paket(8, WithoutDocument);
+            Run.Sql("edoka_dms", "insert into dbo.mitarbeiter (mitarbeiternr, email) values (2, '')");
+            Run.Paket(13, WithoutDocument, ersteller: 2, versandoption: "0");
 
             Run.Program("prefix_betreff", "");
 
