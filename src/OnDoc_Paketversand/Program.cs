@@ -148,7 +148,7 @@ namespace OnDoc_Paketversand
                             Logging.VersandstrasseLog.Info("Paket-Verarbeitung", "OnDoc-Paketversand", paketid, pk.partnernr.ToString(), "Ende Versand");
                             // Success is decided only by the word "archiviert" in the response
                             // body; a 200 reply without it counts as a failure.
-                            if (responseresult.ToString().Contains("archiviert"))
+                            if (responseresult.Contains("archiviert"))
                             {
                                 Logging.VersandstrasseLog.Info("Paket-Verarbeitung", "OnDoc-Paketversand", paketid, pk.partnernr.ToString(), "Ende Versand");
                                 intOk++;
@@ -232,8 +232,6 @@ namespace OnDoc_Paketversand
                 
 
                 SqlConnection conn = new SqlConnection();
-                DataSet ds1 = new DataSet();
-                ds1.Tables.Clear();
                 // Clears earlier results so that Tables[0] is always this query's "Daten1" table.
                 dsdaten.Tables.Clear();
                 conn.ConnectionString = connectionstring;
@@ -267,7 +265,7 @@ namespace OnDoc_Paketversand
                     cmd.CommandType = CommandType.Text;
                     // Without StoredProc the argument is treated as a table name and wrapped in
                     // "Select * from".
-                    cmd.CommandText = "Select * from " + Tablename.ToString();
+                    cmd.CommandText = "Select * from " + Tablename;
                 }
                 // Overrides both branches above: the argument is run verbatim as SQL text.
                 if (is_SQL_String) cmd.CommandText = Tablename;
